@@ -66,12 +66,12 @@ public sealed class AudioTimeline : IDisposable
         output.Write((short)1); output.Write((short)1); output.Write(SampleRate);
         output.Write(SampleRate * 2); output.Write((short)2); output.Write((short)16);
         output.Write("data".ToCharArray()); output.Write((int)(frames * 2));
-        using var a = new BinaryReader(left);
-        using var b = new BinaryReader(right);
+        using var leftReader = new BinaryReader(left);
+        using var rightReader = new BinaryReader(right);
         for (long index = 0; index < frames; index++)
         {
-            float x = left.Position < left.Length ? a.ReadSingle() : 0;
-            float y = right.Position < right.Length ? b.ReadSingle() : 0;
+            float x = left.Position < left.Length ? leftReader.ReadSingle() : 0;
+            float y = right.Position < right.Length ? rightReader.ReadSingle() : 0;
             // Both tracks sum into one mono channel. Non-finite samples count as zero, and the
             // clamp keeps the 16-bit conversion from wrapping.
             float value = Math.Clamp((float.IsFinite(x) ? x : 0) + (float.IsFinite(y) ? y : 0), -.98f, .98f);
